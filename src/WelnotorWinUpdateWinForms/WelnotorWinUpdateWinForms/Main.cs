@@ -216,8 +216,6 @@ namespace Welnotor.WinUpdate
 
         private void RetrieveComponentData(Settings.Component[] components)
         {
-            lTotalSize = 0;
-            iTotalComponents = 0;
             for (int i = 0; i < components.Length; i++)
             {
                 if (components[i].Update)
@@ -235,7 +233,7 @@ namespace Welnotor.WinUpdate
         private async Task<Boolean> DownloadPackageAsync(Settings.Component component)
         {
             Boolean bStatus = true;
-            string sLocalFile = Path.GetTempPath() + "\\" + component.PackageFile;
+            string sLocalFile = Path.Combine(Path.GetTempPath(), component.PackageFile);
 
             lblStatus.Text = string.Format(Program.rm.GetString("DownloadModule"), iComponent, iTotalComponents,
                 Environment.NewLine, Program.GetLocalizedString(component.Name));
@@ -298,7 +296,7 @@ namespace Welnotor.WinUpdate
             if (component.package == Settings.PackageType.runtime)
             {
                 processInfo.WorkingDirectory = Path.GetTempPath();
-                processInfo.FileName = component.PackageFile;
+                processInfo.FileName = Path.Combine(Path.GetTempPath(), component.PackageFile);
                 processInfo.Arguments = string.Format("{0}", component.CommandLine);
             }
             else if (component.package == Settings.PackageType.msi)
@@ -409,12 +407,15 @@ namespace Welnotor.WinUpdate
 
         private async void OnShown(object sender, EventArgs e)
         {
+            if (!bExitApp) return; // OnLoad closed the form: Mono still raises Shown.
             try
             {
                 TopMost = true;
 
                 progressIndicator.Style = ProgressBarStyle.Continuous;
 
+                lTotalSize = 0;
+                iTotalComponents = 0;
                 RetrieveComponentData(manifest.Components);
                 if (!RemoveLegacyInstalls(manifest.Components, manifest.LegacyInfo))
                 {
