@@ -13,6 +13,7 @@ namespace Welnotor.WinUpdate
         {
             lblStatus.Text = sStatus;
             Refresh();
+            Application.DoEvents();
         }
     }
 }
