@@ -1,12 +1,17 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Microsoft.CSharp;
 using Xunit;
+
+// Forms under Mono share one display connection: tests that make forms must not run beside each other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Welnotor.WinUpdate.Tests
 {
@@ -95,6 +100,61 @@ namespace Welnotor.WinUpdate.Tests
             Assert.True(File.Exists(Path.Combine(sTemp, "Core.msi")));
             Assert.False(File.Exists(Path.Combine(sTemp, "Reports.msi")));
             Assert.DoesNotContain("/i ", MsiexecLog());
+        }
+
+        [Fact]
+        public void HashMismatchWithExitDeclinedInstallsOnlyTheSoundPackages()
+        {
+            string sLog = Path.Combine(sWork, "msiexec.log");
+            Directory.CreateDirectory(sWork);
+            Program.LogFile = Program.LogFile ?? StreamWriter.Null;
+            Environment.SetEnvironmentVariable("PATH", TestServer.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("MSIEXEC_LOG", sLog);
+            int iBoxes = 0;
+            try
+            {
+                using (TestServer server = new TestServer(Path.Combine(TestServer.Stubs, "server")))
+                using (Main main = new Main())
+                using (System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    // What OnLoad would do: the settings, the manifest (one bad hash, no legacy product) and what to update.
+                    Settings.Manifest manifest = Program.GetManifest(server.Settings());
+                    manifest.Components[0].Hash = "bad";
+                    manifest.LegacyInfo = new Settings.Legacy[0];
+                    manifest.Components[0].Update = manifest.Components[1].Update = manifest.Components[1].Components[0].Update = true;
+                    typeof(Main).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, server.Settings());
+                    typeof(Main).GetField("manifest", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, manifest);
+                    main.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), main, "OnLoad");
+
+                    // Answers each box: OK to DownloadError, then No to ExitPrompt: the user goes on with the update.
+                    answer.Tick += (sender, e) =>
+                    {
+                        foreach (Form box in new ArrayList(Application.OpenForms))
+                        {
+                            if (box != main && box.DialogResult == DialogResult.None)
+                            {
+                                box.DialogResult = DialogResult.No;
+                                iBoxes++;
+                            }
+                        }
+                    };
+                    answer.Start();
+                    main.Show();
+                    for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end && !(File.Exists(sLog) && File.ReadAllText(sLog).Contains("ReportsFr.msi")); Thread.Sleep(10))
+                        Application.DoEvents();
+                    typeof(Main).GetMethod("OnExitClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { null, null });
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MSIEXEC_LOG", null);
+            }
+
+            Assert.Equal(2, iBoxes);
+            string sInstalled = File.ReadAllText(sLog);
+            Assert.DoesNotContain("Core.msi", sInstalled);
+            Assert.Contains("/i Reports.msi", sInstalled);
+            Assert.Contains("/i ReportsFr.msi", sInstalled);
         }
 
         [Fact]

@@ -337,6 +337,7 @@ namespace Welnotor.WinUpdate
                     {
                         MessageBox.Show(string.Format(Program.rm.GetString("DownloadError"), components[i].ModuleCode));
                         Close();
+                        components[i].Update = false;
                     }
                     iComponent++;
                 }
