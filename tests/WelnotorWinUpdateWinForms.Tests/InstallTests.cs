@@ -22,8 +22,8 @@ namespace Welnotor.WinUpdate.Tests
 
         //
         // Runs the built program from a folder of its own, against a copy of the sample manifest (changed by
-        // editManifest), the msiexec stand-in first on PATH and a registry of its own, until it ends, bDone
-        // holds or the time is up; returns its exit code, -1 where it had to be stopped.
+        // editManifest), the msiexec stand-in first on PATH (after sWork, for a test's own) and a registry of its own,
+        // until it ends, bDone holds or the time is up; returns its exit code, -1 where it had to be stopped.
         //
         private int Run(string sArguments, Action<XmlDocument> editManifest, Func<Boolean> bDone)
         {
@@ -46,7 +46,7 @@ namespace Welnotor.WinUpdate.Tests
                 ProcessStartInfo processInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelnotorWinUpdateWinForms.exe"), sArguments));
                 processInfo.UseShellExecute = false;
                 processInfo.WorkingDirectory = sWork;
-                processInfo.EnvironmentVariables["PATH"] = TestServer.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+                processInfo.EnvironmentVariables["PATH"] = sWork + Path.PathSeparator + TestServer.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
                 processInfo.EnvironmentVariables["TMPDIR"] = sTemp;
                 processInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(sWork, "registry");
 
@@ -155,6 +155,28 @@ namespace Welnotor.WinUpdate.Tests
             Assert.DoesNotContain("Core.msi", sInstalled);
             Assert.Contains("/i Reports.msi", sInstalled);
             Assert.Contains("/i ReportsFr.msi", sInstalled);
+        }
+
+        [Fact]
+        public void FailedLegacyRemovalStopsTheUpdateThoughALaterOneSucceeds()
+        {
+            const string FailingCode = "{0B5C3E10-7F2A-4D0B-8E11-5A0C9D7E0002}";
+            string sMsiexec = Path.Combine(sWork, "msiexec.exe");
+            Directory.CreateDirectory(Path.Combine(sWork, "registry", "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", FailingCode.ToLowerInvariant()));
+            File.WriteAllText(sMsiexec, string.Format("#!/bin/sh\n[ \"$1\" = \"/x{0}\" ] && exit 1603\nexec \"{1}\" \"$@\"\n", FailingCode, Path.Combine(TestServer.Stubs, "msiexec.exe")));
+            Process.Start("chmod", "+x \"" + sMsiexec + "\"").WaitForExit();
+
+            Run("/np", manifest =>
+            {
+                XmlNode legacy = manifest.SelectSingleNode("//Legacy");
+                XmlNode failing = legacy.CloneNode(true);
+                failing.SelectSingleNode("ProductCode").InnerText = FailingCode;
+                legacy.ParentNode.PrependChild(failing);
+            }, () => MsiexecLog().Contains(LegacyCode));
+
+            // The ExitPrompt box holds the run after the second removal: nothing is installed.
+            Assert.Contains(string.Format("/x{0} /qn", LegacyCode), MsiexecLog());
+            Assert.DoesNotContain("/i ", MsiexecLog());
         }
 
         [Fact]

@@ -371,8 +371,8 @@ namespace Welnotor.WinUpdate
                     Program.LogFile.WriteLine(string.Format("Uninstall string: {0}...", processInfo.Arguments));
                     Process module = Process.Start(processInfo);
                     module.WaitForExit();
-                    bStatus = (module.ExitCode == 0);
-                    Program.LogFile.WriteLine(string.Format("Removal successful: {0}", bStatus));
+                    bStatus &= (module.ExitCode == 0);
+                    Program.LogFile.WriteLine(string.Format("Removal successful: {0}", module.ExitCode == 0));
                 }
                 Program.LogFile.WriteLine(string.Format("Checking product code {0}...Done.", legacy[i].ProductCode));
             }
