@@ -67,7 +67,7 @@ namespace AlbeDex
             cs = new CryptoStream(fOutput, rm.CreateEncryptor(key, iv), CryptoStreamMode.Write);
             while (iPosition < iTotalBytes)
             {
-                int iBytes = fInput.Read(buffer, 0, 1024);
+                int iBytes = fInput.Read(buffer, 0, buffer.Length);
                 cs.Write(buffer, 0, iBytes);
                 iPosition += iBytes;
             }
@@ -142,8 +142,6 @@ namespace AlbeDex
             RijndaelManaged rm;
             FileStream fInput, fOutput;
             byte[] buffer;
-            long iPosition;
-            long iTotalBytes;
             CryptoStream cs;
 
             rm = new RijndaelManaged();
@@ -151,16 +149,13 @@ namespace AlbeDex
             fOutput = new FileStream(sOutput, FileMode.Create);
 
             buffer = new byte[1024];
-            iPosition = 0;
-            iTotalBytes = fInput.Length;
             cs = new CryptoStream(fInput, rm.CreateDecryptor(key, iv), CryptoStreamMode.Read);
             while(true)
             {
-                int iBytes = cs.Read(buffer, 0, 1024);
+                int iBytes = cs.Read(buffer, 0, buffer.Length);
                 if (iBytes == 0)
                     break;
                 fOutput.Write(buffer, 0, iBytes);
-                iPosition += iBytes;
             }
 
             cs.Close();
@@ -241,7 +236,7 @@ namespace AlbeDex
             cs = new CryptoStream(fOutput, tripleDES.CreateEncryptor(key, iv), CryptoStreamMode.Write);
             while (iPosition < iTotalBytes)
             {
-                int iBytes = fInput.Read(buffer, 0, 1024);
+                int iBytes = fInput.Read(buffer, 0, buffer.Length);
                 cs.Write(buffer, 0, iBytes);
                 iPosition += iBytes;
             }
@@ -316,8 +311,6 @@ namespace AlbeDex
             TripleDESCryptoServiceProvider tripleDES;
             FileStream fInput, fOutput;
             byte[] buffer;
-            long iPosition;
-            long iTotalBytes;
             CryptoStream cs;
 
             tripleDES = new TripleDESCryptoServiceProvider();
@@ -325,16 +318,13 @@ namespace AlbeDex
             fOutput = new FileStream(sOutput, FileMode.Create);
 
             buffer = new byte[1024];
-            iPosition = 0;
-            iTotalBytes = fInput.Length;
             cs = new CryptoStream(fInput, tripleDES.CreateDecryptor(key, iv), CryptoStreamMode.Read);
             while (true)
             {
-                int iBytes = cs.Read(buffer, 0, 1024);
+                int iBytes = cs.Read(buffer, 0, buffer.Length);
                 if (iBytes == 0)
                     break;
                 fOutput.Write(buffer, 0, iBytes);
-                iPosition += iBytes;
             }
 
             cs.Close();
